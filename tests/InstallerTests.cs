@@ -15,7 +15,10 @@ static class Hub{
   public static readonly Type Installer=Assembly.LoadFrom(Exe).GetType("Installer");
   public static readonly string NodeHash=(string)Installer.GetField("NodeHash",BindingFlags.NonPublic|BindingFlags.Static).GetRawConstantValue();
   public static string Stubs(){var d=new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);while(!Directory.Exists(Path.Combine(d.FullName,"stubs")))d=d.Parent;return Path.Combine(d.FullName,"stubs");}
-  public static string Temp(){var d=Path.Combine(Path.GetTempPath(),"threehub-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(d);return d;}
+  // Each run first deletes the last run's folders, each with a 93 MB runtime.
+  static readonly string Scratch=Path.Combine(Path.GetTempPath(),"threehub-tests");
+  static Hub(){if(Directory.Exists(Scratch))Directory.Delete(Scratch,true);}
+  public static string Temp(){var d=Path.Combine(Scratch,Guid.NewGuid().ToString("N"));Directory.CreateDirectory(d);return d;}
   // Window tests start from stubs/, where Browse finds the Edge stand-in, with local app data in a new folder.
   public static string Data(){var data=Temp();Environment.SetEnvironmentVariable("XDG_DATA_HOME",data);Directory.SetCurrentDirectory(Stubs());return Path.Combine(data,"THREE Hub");}
   public static bool Until(Func<bool> done,int seconds){var end=DateTime.UtcNow.AddSeconds(seconds);while(!done()){if(DateTime.UtcNow>end)return false;Thread.Sleep(100);}return true;}
