@@ -35,9 +35,10 @@ internal sealed class Installer : Form {
   /// <summary>
   /// Kills only node processes whose executable is this install's runtime and whose command line
   /// mentions desktop.mjs, so unrelated node processes survive; a process that has already exited
-  /// throws InvalidOperationException, which is skipped.
+  /// throws InvalidOperationException, and one whose module can't be read, such as an elevated one,
+  /// throws Win32Exception; both are skipped.
   /// </summary>
-  static void StopOldRuntime(string app){string node=Path.GetFullPath(Path.Combine(app,"runtime","node.exe"));foreach(Process p in Process.GetProcessesByName("node")){try{if(!string.Equals(p.MainModule.FileName,node,StringComparison.OrdinalIgnoreCase))continue;using(var s=new ManagementObjectSearcher("SELECT CommandLine FROM Win32_Process WHERE ProcessId="+p.Id))foreach(ManagementObject o in s.Get()){var command=Convert.ToString(o["CommandLine"]);if(command.IndexOf("desktop.mjs",StringComparison.OrdinalIgnoreCase)>=0){p.Kill();p.WaitForExit(5000);break;}}}catch(InvalidOperationException){}finally{p.Dispose();}}}
+  static void StopOldRuntime(string app){string node=Path.GetFullPath(Path.Combine(app,"runtime","node.exe"));foreach(Process p in Process.GetProcessesByName("node")){try{if(!string.Equals(p.MainModule.FileName,node,StringComparison.OrdinalIgnoreCase))continue;using(var s=new ManagementObjectSearcher("SELECT CommandLine FROM Win32_Process WHERE ProcessId="+p.Id))foreach(ManagementObject o in s.Get()){var command=Convert.ToString(o["CommandLine"]);if(command.IndexOf("desktop.mjs",StringComparison.OrdinalIgnoreCase)>=0){p.Kill();p.WaitForExit(5000);break;}}}catch(InvalidOperationException){}catch(System.ComponentModel.Win32Exception){}finally{p.Dispose();}}}
 
   /// <summary>
   /// Each entry's resolved path must lie under the app folder plus a separator, so an entry such as
@@ -47,8 +48,8 @@ internal sealed class Installer : Form {
     // The stream holds 5 property bytes, then an 8-byte little-endian length, so bytes 01 02 00 00
     // 00 00 00 00 give 513; -1 means the length is unknown. Output goes to a .new file and
     // replaces node.exe only after its hash matches, so a failed decode never overwrites a working
-    // runtime.
-    var runtime=Path.Combine(app,"runtime");Directory.CreateDirectory(runtime);var node=Path.Combine(runtime,"node.exe");if(!File.Exists(node)||Digest(node)!=NodeHash){var temp=node+".new";using(var input=Assembly.GetExecutingAssembly().GetManifestResourceStream("node.lzma"))using(var output=File.Create(temp)){var properties=new byte[5];if(input.Read(properties,0,5)!=5)throw new Exception("Çalışma ortamı eksik.");long size=0;for(int i=0;i<8;i++){int b=input.ReadByte();if(b<0)throw new Exception("Çalışma ortamı eksik.");size|=((long)(byte)b)<<(8*i);}if(size!=-1&&size!=93381448)throw new Exception("Çalışma ortamı boyutu geçersiz.");var decoder=new Decoder();decoder.SetDecoderProperties(properties);decoder.Code(input,output,input.Length-input.Position,size,null);}if(Digest(temp)!=NodeHash)throw new Exception("Çalışma ortamı doğrulanamadı. Paketi yeniden indir.");File.Copy(temp,node,true);File.Delete(temp);}return app;}
+    // runtime; an old runtime still running from there is stopped first, as it locks the file.
+    var runtime=Path.Combine(app,"runtime");Directory.CreateDirectory(runtime);var node=Path.Combine(runtime,"node.exe");if(!File.Exists(node)||Digest(node)!=NodeHash){var temp=node+".new";using(var input=Assembly.GetExecutingAssembly().GetManifestResourceStream("node.lzma"))using(var output=File.Create(temp)){var properties=new byte[5];if(input.Read(properties,0,5)!=5)throw new Exception("Çalışma ortamı eksik.");long size=0;for(int i=0;i<8;i++){int b=input.ReadByte();if(b<0)throw new Exception("Çalışma ortamı eksik.");size|=((long)(byte)b)<<(8*i);}if(size!=-1&&size!=93381448)throw new Exception("Çalışma ortamı boyutu geçersiz.");var decoder=new Decoder();decoder.SetDecoderProperties(properties);decoder.Code(input,output,input.Length-input.Position,size,null);}if(Digest(temp)!=NodeHash)throw new Exception("Çalışma ortamı doğrulanamadı. Paketi yeniden indir.");StopOldRuntime(app);File.Copy(temp,node,true);File.Delete(temp);}return app;}
   /// <summary>
   /// Lowercase hex without dashes, the same form as NodeHash.
   /// </summary>
@@ -76,8 +77,9 @@ internal sealed class Installer : Form {
   /// running from the target, and shortcut failures are ignored.
   /// </summary>
   async Task Launch(){try{var root=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"THREE Hub");var app=await Task.Run(()=>Install(root));var current=Application.ExecutablePath;var app2=Path.Combine(root,"THREE Hub.exe");if(!string.Equals(current,app2,StringComparison.OrdinalIgnoreCase))File.Copy(current,app2,true);try{var t=Type.GetTypeFromProgID("WScript.Shell");dynamic shell=Activator.CreateInstance(t);dynamic link=shell.CreateShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),"THREE Hub.lnk"));link.TargetPath=app2;link.WorkingDirectory=root;link.Save();}catch{}
-      // The old runtime is stopped only when the workspace check fails; if just the helper check
-      // fails, a new process is started without stopping anything.
+      // Besides Install's stop when it replaces the runtime, the old runtime is stopped only when the
+      // workspace check fails; if just the helper check fails, a new process is started without
+      // stopping anything.
       if(!(await Ready()&&await ProcessorReady())){if(!await Ready())StopOldRuntime(app);
       // THREE_NO_BROWSER is set for the child process, and this method opens the window itself.
       var start=new ProcessStartInfo(Path.Combine(app,"runtime","node.exe"),"\""+Path.Combine(app,"desktop.mjs")+"\"");start.UseShellExecute=false;start.CreateNoWindow=true;start.WorkingDirectory=app;start.EnvironmentVariables["THREE_NO_BROWSER"]="1";Process.Start(start);
